@@ -1,4 +1,4 @@
-using UFIOImageCOM;
+using UFIOImageCOMLib;
 
 using System.Windows;
 

@@ -323,11 +323,12 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                                     bResult = false;
                                 }
                             }
-                        }
-                        // ret holds the code of whichever step failed: open, resize or save.
-                        if (!bResult)
-                        {
-                            this._ErrUtil.SetLastErrCode(ret);
+                            // ret holds the code of whichever step failed: resize or save.
+                            // OpenFile has already kept its own.
+                            if (!bResult)
+                            {
+                                this._ErrUtil.SetLastErrCode(ret);
+                            }
                         }
                     }
                     catch (System.Exception)
@@ -923,8 +924,8 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                         return false;
                     }
                 }
-                // The WeakReference is passed where a BitmapSource is expected, which relies on a
-                // conversion outside the code shown.
+                // The WeakReference is passed where a BitmapSource is expected, through its
+                // implicit conversion to the target.
                 bmp = BitmapSourceToBitmap(this._cacheFullSizeImage);
 
                 // If the conversion failed, bmp is null and GetHbitmap throws, so the catch
