@@ -92,7 +92,7 @@ namespace UFIOImageCOMLib
 
         public uint GetImagePreviewHBitmap(short nSize, ref short errorCode)
         {
-            if (_image != null && nSize > 0 && Math.Max(_image.Width, _image.Height) <= nSize)
+            if (_image != null && Math.Max(_image.Width, _image.Height) <= nSize)
             {
                 return GetHBitmap(_image, ref errorCode);
             }
