@@ -6,8 +6,8 @@ using System.Threading;
 namespace Cyrofen.GoldenGate.UFIOImageWrapper
 {
     /// <summary>
-    /// Watches one file and raises Changed only after the file has been quiet for a whole timer
-    /// interval, dropping duplicates, so that a burst of writes gives a single Changed.
+    /// Watches one file and raises each change once it has waited a whole timer interval,
+    /// dropping duplicates, so that a burst of writes gives a single Changed.
     /// </summary>
     internal class DelayedFileSystemWatcher
     {

@@ -62,7 +62,11 @@ namespace MediaLibraryWrapper.Tests
                 Assert.Empty(_changes);
             }
         }
+    }
 
+    // Apart from the watcher tests, so that these rules run without a watched folder.
+    public class DelayedEventTests
+    {
         private static DelayedEvent Event(WatcherChangeTypes type, string name)
         {
             return new DelayedEvent(new FileSystemEventArgs(type, "/pictures", name));
