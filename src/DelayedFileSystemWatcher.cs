@@ -6,8 +6,8 @@ using System.Threading;
 namespace Cyrofen.GoldenGate.UFIOImageWrapper
 {
     /// <summary>
-    /// Watches one file and raises each change once it has waited a whole timer interval,
-    /// dropping duplicates, so that a burst of writes gives a single Changed.
+    /// Watches one file and raises each change, delete or rename once it has waited a whole timer
+    /// interval, dropping duplicates, so that a burst of writes gives a single Changed.
     /// </summary>
     internal class DelayedFileSystemWatcher
     {
@@ -21,11 +21,15 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
         private readonly object _lockEvents = new object();
 
         public event FileSystemEventHandler Changed;
+        public event FileSystemEventHandler Deleted;
+        public event RenamedEventHandler Renamed;
 
         public DelayedFileSystemWatcher(string path, string filter)
         {
             _watcher = new FileSystemWatcher(path, filter);
             _watcher.Changed += new FileSystemEventHandler(OnWatcherChanged);
+            _watcher.Deleted += new FileSystemEventHandler(OnWatcherChanged);
+            _watcher.Renamed += new RenamedEventHandler(OnWatcherChanged);
             _timer = new Timer(OnTimer, null, Timeout.Infinite, Timeout.Infinite);
         }
 
@@ -103,9 +107,19 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                 _events.AddRange(queued);
             }
 
-            FileSystemEventHandler handler = Changed;
+            // Each event is raised on the event of its own change type, in the order they came.
             foreach (DelayedEvent delayedEvent in raised)
             {
+                if (delayedEvent.Args.ChangeType == WatcherChangeTypes.Renamed)
+                {
+                    RenamedEventHandler renamedHandler = Renamed;
+                    if (renamedHandler != null)
+                    {
+                        renamedHandler(this, (RenamedEventArgs)delayedEvent.Args);
+                    }
+                    continue;
+                }
+                FileSystemEventHandler handler = (delayedEvent.Args.ChangeType == WatcherChangeTypes.Deleted) ? Deleted : Changed;
                 if (handler != null)
                 {
                     handler(this, delayedEvent.Args);

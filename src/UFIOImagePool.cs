@@ -206,7 +206,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
         private Dictionary<string, DelayedFileSystemWatcher> _watchers = new Dictionary<string, DelayedFileSystemWatcher>();
        
         /// <summary>
-        /// Keeps one watcher per full path, and only Changed is subscribed. Any exception is
+        /// Keeps one watcher per full path, for changes, deletes and renames. Any exception is
         /// swallowed, so the item stays cached but unwatched when the watcher cannot be created.
         /// </summary>
         private void AddToWatchers(UFIOImageItem item)
@@ -219,10 +219,12 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                     if (!_watchers.ContainsKey(strFullPath))
                     {
                         DelayedFileSystemWatcher watcher = new DelayedFileSystemWatcher(item.FilePath, item.FileName);
-                        // Only last-write changes raise Changed. Renames, deletes and attribute
-                        // changes do not.
-                        watcher.NotifyFilter = System.IO.NotifyFilters.LastWrite;
+                        // Last-write changes, renames and deletes are reported. Attribute
+                        // changes are not.
+                        watcher.NotifyFilter = System.IO.NotifyFilters.LastWrite | System.IO.NotifyFilters.FileName;
                         watcher.Changed += new System.IO.FileSystemEventHandler(OnItemChanged);
+                        watcher.Deleted += new System.IO.FileSystemEventHandler(OnItemDeleted);
+                        watcher.Renamed += new System.IO.RenamedEventHandler(OnItemRenamed);
                         watcher.EnableRaisingEvents = true;
                         _watchers.Add(strFullPath, watcher);
                     }

@@ -12,6 +12,7 @@ namespace MediaLibraryWrapper.Tests
         private readonly string _directory = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private readonly string _fullPath;
         private readonly List<FileSystemEventArgs> _changes = new List<FileSystemEventArgs>();
+        private readonly List<FileSystemEventArgs> _deletes = new List<FileSystemEventArgs>();
         private readonly DelayedFileSystemWatcher _watcher;
 
         public DelayedFileSystemWatcherTests()
@@ -22,8 +23,9 @@ namespace MediaLibraryWrapper.Tests
 
             // Set up as UFIOImagePool.AddToWatchers does.
             _watcher = new DelayedFileSystemWatcher(_directory, "photo.png");
-            _watcher.NotifyFilter = NotifyFilters.LastWrite;
+            _watcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName;
             _watcher.Changed += (sender, e) => { lock (_changes) { _changes.Add(e); } };
+            _watcher.Deleted += (sender, e) => { lock (_changes) { _deletes.Add(e); } };
             _watcher.EnableRaisingEvents = true;
         }
 
@@ -47,6 +49,21 @@ namespace MediaLibraryWrapper.Tests
             {
                 Assert.Single(_changes);
                 Assert.Equal(_fullPath, _changes[0].FullPath);
+            }
+        }
+
+        [Fact]
+        public void DeletingTheFileGivesOneDeletedAndNoChanged()
+        {
+            File.Delete(_fullPath);
+            Thread.Sleep(2000);
+            _watcher.ClearMemory();
+
+            lock (_changes)
+            {
+                Assert.Single(_deletes);
+                Assert.Equal(_fullPath, _deletes[0].FullPath);
+                Assert.Empty(_changes);
             }
         }
 
