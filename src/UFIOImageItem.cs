@@ -1120,8 +1120,8 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
             UFIO_FILE_FORMAT imgFormat = UFIO_FILE_FORMAT.IMGFMT_NONE;
             switch (nFileType)
             {
-                // FORMAT_SRC always maps to IMGFMT_NONE on every branch, so callers reject it and
-                // save nothing.
+                // FORMAT_SRC takes the format from FullPath's extension, by the rules FORMAT_DEST
+                // applies to the destination's name. A null or empty FullPath gives IMGFMT_NONE.
                 case UFIOIMG_FILE_FORMAT.FORMAT_SRC:
                     {
                         if (FullPath == null)
@@ -1135,7 +1135,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                             }
                             else
                             {
-                                imgFormat = UFIO_FILE_FORMAT.IMGFMT_NONE;
+                                imgFormat = ConvertImageFileType(FullPath, UFIOIMG_FILE_FORMAT.FORMAT_DEST);
                             }
                         break;
                     }
@@ -1339,6 +1339,11 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
 
             try
             {
+                // The pixels are copied as Pbgra32, whose byte order is that of Format32bppPArgb.
+                if (srs.Format != PixelFormats.Pbgra32)
+                {
+                    srs = new FormatConvertedBitmap(srs, PixelFormats.Pbgra32, null, 0);
+                }
                 int width = srs.PixelWidth;
                 int height = srs.PixelHeight;
                 // The stride is rounded up to whole bytes per pixel. Example: a 100 pixel wide
@@ -1355,8 +1360,8 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                     fixed (byte* pB = bits)
                     {
                         IntPtr ptr = new IntPtr(pB);
-                        // The GDI+ bitmap is always labelled premultiplied 32-bit ARGB whatever
-                        // the source format, and it wraps the pinned array rather than copying it.
+                        // The GDI+ bitmap is labelled premultiplied 32-bit ARGB, the format the
+                        // pixels were copied in, and it wraps the pinned array rather than copying it.
                         // The result is used only while the fixed block has ended, so its pixels
                         // depend on the managed array staying where it is.
                         btm = new Bitmap(width, height, stride, System.Drawing.Imaging.PixelFormat.Format32bppPArgb, ptr);
