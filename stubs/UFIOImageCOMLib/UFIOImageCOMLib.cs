@@ -3,9 +3,11 @@
 // calls. Results follow the native library: 1 is success, a failure is the number of its
 // UFIOIMG_ERR_CODE.
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Runtime.InteropServices;
 
 namespace UFIOImageCOMLib
 {
@@ -52,6 +54,10 @@ namespace UFIOImageCOMLib
         private Bitmap _image;
         private string _strFileName;
         private ImageFormat _fileFormat;
+        private readonly List<IntPtr> _hBitmaps = new List<IntPtr>();
+
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
 
         public int LoadImageFile(string strFileName)
         {
@@ -78,7 +84,7 @@ namespace UFIOImageCOMLib
         }
 
         /// <summary>
-        /// Each handle is a new GDI bitmap that the caller owns and deletes.
+        /// Each handle is a new GDI bitmap that this object owns and deletes in CloseImage.
         /// </summary>
         public uint GetImageHBitmap(ref short errorCode)
         {
@@ -87,7 +93,7 @@ namespace UFIOImageCOMLib
 
         public void ReleaseImage()
         {
-            // The handle already belongs to the caller, so nothing is held for it here.
+            // The caller reads the handle after this call, so it stays until CloseImage.
         }
 
         public uint GetImagePreviewHBitmap(short nSize, ref short errorCode)
@@ -177,10 +183,16 @@ namespace UFIOImageCOMLib
         }
 
         /// <summary>
-        /// Frees the image; the loaded file's name stays for a later Save.
+        /// Frees the image and the handles handed out for it; the loaded file's name stays for a
+        /// later Save. A handle given to SetImageHBitmap stays the caller's.
         /// </summary>
         public void CloseImage()
         {
+            foreach (IntPtr hBitmap in _hBitmaps)
+            {
+                DeleteObject(hBitmap);
+            }
+            _hBitmaps.Clear();
             if (_image != null)
             {
                 _image.Dispose();
@@ -196,7 +208,9 @@ namespace UFIOImageCOMLib
                 return 0;
             }
             errorCode = ERR_NONE;
-            return (uint)image.GetHbitmap().ToInt64();
+            IntPtr hBitmap = image.GetHbitmap();
+            _hBitmaps.Add(hBitmap);
+            return (uint)hBitmap.ToInt64();
         }
 
         private short MissingBitmapError()
