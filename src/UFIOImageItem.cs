@@ -4,6 +4,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
     using System.ComponentModel;
     using System.Diagnostics;
     using System.IO;
+    using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
     using System.Security;
     using UFIOImageCOMLib;
@@ -179,8 +180,8 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
         {
             get
             {
-                // Each read records its kind in _nLoadType before checking the cache, so LoadImage
-                // knows which image to build.
+                // Each read records its kind in _nLoadType before checking the cache. The load is
+                // told its kind directly, so a read of the other kind cannot change it.
                 this._nLoadType = LOAD_TYPE.Thumbnail;
                 if (_cacheThumbnailImage.IsAlive == true)
                 {
@@ -191,7 +192,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                     _isLoading = true;
                     if (this._bLoadByQueue == true)
                     {
-                        UFIOImageLoaderHelper.EnqueueLoadItem(this);
+                        UFIOImageLoaderHelper.EnqueueLoadItem(this, LOAD_TYPE.Thumbnail);
                         // In queue mode the caller gets the loader's placeholder at once. The real
                         // image arrives later through the ThumbnailImage setter and its change
                         // notification.
@@ -199,7 +200,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                     }
                     else
                     {
-                        LoadImage();
+                        LoadImage(LOAD_TYPE.Thumbnail);
                         return this._cacheThumbnailImage.Target;
                     }
                 }
@@ -236,14 +237,14 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                     _isLoading = true;
                     if (this._bLoadByQueue == true)
                     {
-                        UFIOImageLoaderHelper.EnqueueLoadItem(this);
+                        UFIOImageLoaderHelper.EnqueueLoadItem(this, LOAD_TYPE.FullSize);
                         // A queued full-size request also returns the thumbnail placeholder until
                         // loading finishes.
                         return UFIOImageLoaderHelper.WaitThumbnail;
                     }
                     else
                     {
-                        LoadImage();
+                        LoadImage(LOAD_TYPE.FullSize);
                         BitmapSource fullSizeImg = _cacheFullSizeImage.Target;
                         return fullSizeImg;
                     }
@@ -264,6 +265,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
         /// <param name="nSize">image new size (unit:pixel)</param>        
         /// <param name="nFileType">File Format</param>
         /// <returns> false: fail true:successed.</returns>	
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool ResizeImageAndSaveAs(string strSaveAsFileName, int nSize, UFIOIMG_FILE_FORMAT nFileType)
         {
             bool bResult = true;
@@ -345,6 +347,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
             return bResult;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public BitmapSource GetFixedSizeImage(int nSize)
         {
             BitmapSource wpfbitmapSource = null;
@@ -441,6 +444,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
         /// get FixedSizeImage(wpfbitmapSource)
         /// </summary>
         /// <param name="nSize">pixel </param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public BitmapSource GetSuitableImage(int nSize)
         {
             BitmapSource wpfbitmapSource = null;
@@ -527,15 +531,15 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
 
 
 
-        internal bool LoadImage()
+        [MethodImpl(MethodImplOptions.Synchronized)]
+        internal bool LoadImage(LOAD_TYPE nLoadType)
         {
             bool bOpen = true;
             bool bFlag = true;
             BitmapSource wpfbitmapSource = null;
 
-            // This runs only after a property getter has set _isLoading. A queued item that is
-            // already loaded, or that was never requested, returns true without touching the file.
-            if (!_isLoading)
+            // A queued kind that is already loaded returns true without touching the file.
+            if ((nLoadType == LOAD_TYPE.FullSize ? _cacheFullSizeImage : _cacheThumbnailImage).IsAlive)
                 return true;
 
             _ErrUtil.ResetLastErrCode();
@@ -564,9 +568,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                     {
                         Trace.WriteLine(this, ex.Message);
 
-                        // _nLoadType holds whichever image property was read last. If both kinds
-                        // are requested before a queued load runs, only the later kind is loaded.
-                        if (this._nLoadType == LOAD_TYPE.FullSize)
+                        if (nLoadType == LOAD_TYPE.FullSize)
                         {
                             FullSizeImage = null;
                         }
@@ -584,14 +586,14 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                         // Full-size loads pass 0, so the BitmapImage path decodes at full
                         // resolution. Thumbnails pass _nThumbnailDecodeSize as the decode width.
                         int nPixel = 0;
-                        if (this._nLoadType == LOAD_TYPE.Thumbnail)
+                        if (nLoadType == LOAD_TYPE.Thumbnail)
                         {
                             nPixel = this._nThumbnailDecodeSize;
                         }
                         wpfbitmapSource = GetRotatedBitmapSource(FullPath, nPixel);
                         if (wpfbitmapSource != null)
                         {
-                            if (this._nLoadType == LOAD_TYPE.FullSize)
+                            if (nLoadType == LOAD_TYPE.FullSize)
                             {
                                 FullSizeImage = wpfbitmapSource;
                             }
@@ -624,7 +626,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                         if (bOpen == false)
                             return false;
 
-                        if (this._nLoadType == LOAD_TYPE.FullSize)
+                        if (nLoadType == LOAD_TYPE.FullSize)
                         {
                             FullSizeImage = GetImage(0);
                         }
@@ -632,13 +634,13 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                         {
                             ThumbnailImage = GetThumbailImage();
                         }
-                        // _isLoading is cleared even when the native getter returned null, so a
-                        // failed load is not retried until the cache is reset.
+                        // _isLoading is cleared even when the native getter returned null. A failed
+                        // load leaves the cache empty, so the next read requests it again.
                         _isLoading = false;
                     }
                     catch (System.Exception ex)
                     {
-                        if (this._nLoadType == LOAD_TYPE.FullSize)
+                        if (nLoadType == LOAD_TYPE.FullSize)
                         {
                             FullSizeImage = null;
                         }
@@ -671,9 +673,9 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
             int ret = 0;
             try
             {
-                // The instance created here is replaced straight away by the one created below
-                // whenever FullPath is set. With no path set, the fresh instance stays with
-                // nothing loaded, and the method still returns true.
+                // The instance created here is closed and replaced straight away by the one
+                // created below whenever FullPath is set. With no path set, the fresh instance
+                // stays with nothing loaded, and the method still returns true.
                 if (this._ufioimg == null)
                 {
                     this._ufioimg = new UFIOImageClass();
@@ -682,9 +684,10 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                 {
                     if (FullPath.Length > 0)
                     {
-                        // Each open creates a new native image object. The previous one is not
-                        // closed here, so callers pair every OpenFile with CloseFile in a finally
-                        // block.
+                        // Each open closes and releases the previous native image object and
+                        // creates a new one. Callers pair every OpenFile with CloseFile in a
+                        // finally block.
+                        CloseFile();
                         this._ufioimg = new UFIOImageClass();
                         ret = this._ufioimg.LoadImageFile(FullPath);
                         // Like every native call in this class, 1 to 1000 counts as success. Other
@@ -730,9 +733,9 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
             try
             {
                 hBitmap = 0;
-                // lock1, lock2 and lock3 are separate objects, so GetImage, GetThumbailImage and
-                // CloseFile do not exclude one another. Only a second call to the same method on
-                // this item is serialised.
+                // lock1, lock2 and lock3 are separate objects, so they do not exclude one another.
+                // GetImage, GetThumbailImage and CloseFile are kept apart because every method that
+                // opens the native object is synchronized on the item.
                 lock (this.lock1)
                 {
                     if (this._ufioimg == null)
@@ -888,6 +891,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
         /// <summary>
         ///  Save the full size image back to its file
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool Save()
         {
             this._ErrUtil.ResetLastErrCode();
@@ -936,11 +940,11 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
 
                     ret = this._ufioimg.SetImageHBitmap((uint)hBitmap);
 
-                    // A native failure here is recorded only as the last error code, and bResult
-                    // stays true.
+                    // A native failure is recorded as the last error code, and Save returns false.
                     if (ret <= 0 || ret > 1000)
                     {
                         this._ErrUtil.SetLastErrCode(ret);
+                        bResult = false;
                     }
                     else
                     {
@@ -949,6 +953,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                         if (ret <= 0 || ret > 1000)
                         {
                             this._ErrUtil.SetLastErrCode(ret);
+                            bResult = false;
                         }
                     }
                 }
@@ -982,6 +987,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
         /// </summary>	
         /// <param name="strFileName">save file name</param>
         /// <param name="nFileType">file format</param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool SaveAs(string strFileName, UFIOIMG_FILE_FORMAT nFileType)
         {
             bool bResult = true;
@@ -1051,11 +1057,11 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
 
                     errorcode = this._ufioimg.SetImageHBitmap((uint)hgdiBitmap);
 
-                    // As in Save, a native failure sets only the error code, and the method still
-                    // returns true.
+                    // As in Save, a native failure sets the error code, and the method returns false.
                     if (errorcode <= 0 || errorcode > 1000)
                     {
                         this._ErrUtil.SetLastErrCode(errorcode);
+                        bSuccess = false;
                     }
                     else
                     {
@@ -1064,6 +1070,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                         if (errorcode <= 0 || errorcode > 1000)
                         {
                             this._ErrUtil.SetLastErrCode(errorcode);
+                            bSuccess = false;
                         }
                     }
                 }
@@ -1361,10 +1368,12 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                     {
                         IntPtr ptr = new IntPtr(pB);
                         // The GDI+ bitmap is labelled premultiplied 32-bit ARGB, the format the
-                        // pixels were copied in, and it wraps the pinned array rather than copying it.
-                        // The result is used only while the fixed block has ended, so its pixels
-                        // depend on the managed array staying where it is.
-                        btm = new Bitmap(width, height, stride, System.Drawing.Imaging.PixelFormat.Format32bppPArgb, ptr);
+                        // pixels were copied in. It wraps the pinned array, so it is copied before
+                        // the fixed block ends, and the result owns its pixels.
+                        using (Bitmap wrapped = new Bitmap(width, height, stride, System.Drawing.Imaging.PixelFormat.Format32bppPArgb, ptr))
+                        {
+                            btm = new Bitmap(wrapped);
+                        }
                     }
                 }
 
@@ -1636,6 +1645,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
         /// Dispose releases only the native object. The cached images are held by weak references
         /// and are left to the garbage collector.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Dispose()
         {
             this._ErrUtil.ResetLastErrCode();

@@ -23,13 +23,13 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
     public static class UFIOImageLoaderHelper
     {
         private static AutoResetEvent _loadImageEvent;
-        private static readonly List<UFIOImageItem> _loadItemQueue;
+        private static readonly List<KeyValuePair<UFIOImageItem, LOAD_TYPE>> _loadItemQueue;
         private static Thread _loaderThread;
         private static readonly object _lockListObj;
 
         static UFIOImageLoaderHelper()
         {
-            _loadItemQueue = new List<UFIOImageItem>();
+            _loadItemQueue = new List<KeyValuePair<UFIOImageItem, LOAD_TYPE>>();
             _loadImageEvent = new AutoResetEvent(false);
             _loaderThread = null;
             _lockListObj = new object();
@@ -88,11 +88,11 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
             _loaderThread.Start();
         }
 
-        internal static void EnqueueLoadItem(UFIOImageItem UFIOImgItem)   
+        internal static void EnqueueLoadItem(UFIOImageItem UFIOImgItem, LOAD_TYPE nLoadType)   
         { 
             lock (_lockListObj)
             {
-                _loadItemQueue.Add(UFIOImgItem);   
+                _loadItemQueue.Add(new KeyValuePair<UFIOImageItem, LOAD_TYPE>(UFIOImgItem, nLoadType));   
             }
 
             // Set after the item is added and the lock released, so the woken loader always finds
@@ -119,9 +119,10 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                     }
                     catch(Exception ex)
                     {
-                        // An item that throws ends this drain; remaining items wait until the next
-                        // Enqueue signals the event.
+                        // An item that throws ends this drain; the event is set again so the next
+                        // drain loads the remaining items.
                         System.Diagnostics.Debug.WriteLine("Exception occured: " + ex);
+                        _loadImageEvent.Set();
                     }
                 }
             }
@@ -135,12 +136,14 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
         private static bool ProcessLoadImageStack (object o)   
         {
             UFIOImageItem imageItemToLoad = null;
+            LOAD_TYPE nLoadType = LOAD_TYPE.Thumbnail;
             lock (_lockListObj)
             {
                 int index = 0;
                 if (_loadItemQueue.Count > 0)
                 {
-                    imageItemToLoad = _loadItemQueue[index];
+                    imageItemToLoad = _loadItemQueue[index].Key;
+                    nLoadType = _loadItemQueue[index].Value;
                     _loadItemQueue.RemoveAt(index);
                 }
             }
@@ -149,7 +152,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
             {
                 // Called outside the lock so enqueueing from other threads is never blocked by a
                 // slow load.
-                imageItemToLoad.LoadImage();
+                imageItemToLoad.LoadImage(nLoadType);
 
                 return true;
             }
