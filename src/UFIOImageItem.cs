@@ -56,9 +56,6 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
         protected bool _bLoadByQueue = false;
 
         #region interval thread
-        internal bool _isLoading = false;
-        internal LOAD_TYPE _nLoadType = LOAD_TYPE.Thumbnail;
-
         #region WeakReference
         protected Cyrofen.GoldenGate.Core.WeakReference<BitmapSource> _cacheThumbnailImage = new Cyrofen.GoldenGate.Core.WeakReference<BitmapSource>(null);
         protected Cyrofen.GoldenGate.Core.WeakReference<BitmapSource> _cacheFullSizeImage = new Cyrofen.GoldenGate.Core.WeakReference<BitmapSource>(null);
@@ -180,16 +177,13 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
         {
             get
             {
-                // Each read records its kind in _nLoadType before checking the cache. The load is
-                // told its kind directly, so a read of the other kind cannot change it.
-                this._nLoadType = LOAD_TYPE.Thumbnail;
+                // The load is told its kind directly, so a read of the other kind cannot change it.
                 if (_cacheThumbnailImage.IsAlive == true)
                 {
                     return _cacheThumbnailImage.Target;
                 }
                 else
                 {
-                    _isLoading = true;
                     if (this._bLoadByQueue == true)
                     {
                         UFIOImageLoaderHelper.EnqueueLoadItem(this, LOAD_TYPE.Thumbnail);
@@ -227,14 +221,12 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
         {
             get
             {
-                this._nLoadType = LOAD_TYPE.FullSize;
                 if (_cacheFullSizeImage.IsAlive == true)
                 {
                     return _cacheFullSizeImage.Target;
                 }
                 else
                 {
-                    _isLoading = true;
                     if (this._bLoadByQueue == true)
                     {
                         UFIOImageLoaderHelper.EnqueueLoadItem(this, LOAD_TYPE.FullSize);
@@ -602,7 +594,6 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                                 ThumbnailImage = wpfbitmapSource;
                             }
                             bFlag = false;
-                            _isLoading = false;
                         }
                         else
                         {
@@ -634,9 +625,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                         {
                             ThumbnailImage = GetThumbailImage();
                         }
-                        // _isLoading is cleared even when the native getter returned null. A failed
-                        // load leaves the cache empty, so the next read requests it again.
-                        _isLoading = false;
+                        // A failed load leaves the cache empty, so the next read requests it again.
                     }
                     catch (System.Exception ex)
                     {
