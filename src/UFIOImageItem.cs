@@ -67,9 +67,9 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
 
         #endregion
 
-        private object lock1 = new object(); //for GetImage
-        private object lock2 = new object(); //for GetThumbnailImage
-        private object lock3 = new object(); //for CloseFile
+        private object lockGetImage = new object();
+        private object lockGetThumbnailImage = new object();
+        private object lockCloseFile = new object();
         #endregion
 
         #region Constructor & Destructor
@@ -344,7 +344,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
         {
             BitmapSource wpfbitmapSource = null;
             bool bOpen = true;
-            bool bFlag = true;
+            bool bLoadByUFIO = true;
 
             this._ErrUtil.ResetLastErrCode();
 
@@ -388,20 +388,20 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                             wpfbitmapSource = GetRotatedBitmapSource(FullPath, nSize);
                             if (wpfbitmapSource != null)
                             {
-                                bFlag = false;
+                                bLoadByUFIO = false;
                             }
                             else
                             {
-                                bFlag = true;
+                                bLoadByUFIO = true;
                             }
                         }
                         catch (System.Exception)
                         {
-                            bFlag = true;
+                            bLoadByUFIO = true;
                         }
                     }
 
-                    if (bFlag == true)
+                    if (bLoadByUFIO == true)
                     {
                         try
                         {
@@ -441,7 +441,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
         {
             BitmapSource wpfbitmapSource = null;
             bool bOpen = true;
-            bool bFlag = true;
+            bool bLoadByUFIO = true;
 
             this._ErrUtil.ResetLastErrCode();
 
@@ -479,21 +479,21 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                             wpfbitmapSource = GetRotatedBitmapSource(FullPath, nSize);
                             if (wpfbitmapSource != null)
                             {
-                                bFlag = false;
+                                bLoadByUFIO = false;
                             }
                             else
                             {
-                                bFlag = true;
+                                bLoadByUFIO = true;
                             }
                         }
                         catch (System.Exception ex)
                         {
                             Trace.WriteLine(this, ex.Message);
-                            bFlag = true;
+                            bLoadByUFIO = true;
                         }
                     }
 
-                    if (bFlag == true)
+                    if (bLoadByUFIO == true)
                     {
                         try
                         {
@@ -527,7 +527,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
         internal bool LoadImage(LOAD_TYPE nLoadType)
         {
             bool bOpen = true;
-            bool bFlag = true;
+            bool bLoadByUFIO = true;
             BitmapSource wpfbitmapSource = null;
 
             // A queued kind that is already loaded returns true without touching the file.
@@ -593,23 +593,23 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                             {
                                 ThumbnailImage = wpfbitmapSource;
                             }
-                            bFlag = false;
+                            bLoadByUFIO = false;
                         }
                         else
                         {
-                            bFlag = true;
+                            bLoadByUFIO = true;
                         }
                     }
                     catch (Exception ex)
                     {
                         Trace.WriteLine(this, ex.Message);
-                        bFlag = true;
+                        bLoadByUFIO = true;
                     }
                 }
 
                 // The native library is the fallback whenever BitmapImage decoding is off, returns
                 // null or throws.
-                if (bFlag)
+                if (bLoadByUFIO)
                 {
                     try
                     {
@@ -722,10 +722,11 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
             try
             {
                 hBitmap = 0;
-                // lock1, lock2 and lock3 are separate objects, so they do not exclude one another.
+                // lockGetImage, lockGetThumbnailImage and lockCloseFile are separate objects, so
+                // they do not exclude one another.
                 // GetImage, GetThumbailImage and CloseFile are kept apart because every method that
                 // opens the native object is synchronized on the item.
-                lock (this.lock1)
+                lock (this.lockGetImage)
                 {
                     if (this._ufioimg == null)
                     {
@@ -776,7 +777,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
             try
             {
                 uint hBitmap = 0;
-                lock (this.lock2)
+                lock (this.lockGetThumbnailImage)
                 {
                     if (this._ufioimg == null)
                     {
@@ -1091,7 +1092,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
         {
             try
             {
-                lock (this.lock3)
+                lock (this.lockCloseFile)
                 {
                     if (this._ufioimg == null)
                         return;
@@ -1272,7 +1273,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                 return null;
             }
             Bitmap bitmap = null;
-            Bitmap bitmap1 = null;
+            Bitmap unscaledBitmap = null;
 
             IntPtr hBitmap = IntPtr.Zero;
             try
@@ -1283,11 +1284,11 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                 bitmap = Bitmap.FromHbitmap((IntPtr)uihBitmap);
                 if (nSize > 0)
                 {
-                    // bitmap1 keeps the unscaled bitmap, and only the scaled one goes to the using
-                    // block. If ResizeImage returns null, GetHbitmap throws and the catch returns
-                    // null.
-                    bitmap1 = bitmap;
-                    bitmap = ResizeImage(bitmap1, nSize);
+                    // unscaledBitmap keeps the bitmap as it came, and only the scaled one goes to the
+                    // using block. If ResizeImage returns null, GetHbitmap throws and the catch
+                    // returns null.
+                    unscaledBitmap = bitmap;
+                    bitmap = ResizeImage(unscaledBitmap, nSize);
                 }
                 using (bitmap)
                 {
