@@ -623,7 +623,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                         }
                         else
                         {
-                            ThumbnailImage = GetThumbailImage();
+                            ThumbnailImage = GetThumbnailImage();
                         }
                         // A failed load leaves the cache empty, so the next read requests it again.
                     }
@@ -723,9 +723,9 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
             {
                 hBitmap = 0;
                 // lockGetImage, lockGetThumbnailImage and lockCloseFile are separate objects, so
-                // they do not exclude one another.
-                // GetImage, GetThumbailImage and CloseFile are kept apart because every method that
-                // opens the native object is synchronized on the item.
+                // they do not exclude one another. GetImage, GetThumbnailImage and CloseFile are
+                // kept apart because every method that opens the native object is synchronized on
+                // the item.
                 lock (this.lockGetImage)
                 {
                     if (this._ufioimg == null)
@@ -769,7 +769,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
         /// Get UFIO image thumbnail and convert the UFIO image to WPF image.
         /// </summary>			
         /// <returns>ImageSource</returns>	
-        private BitmapSource GetThumbailImage()
+        private BitmapSource GetThumbnailImage()
         {
             BitmapSource wpfbitmapSource = null;
             short errorCode = 0;
@@ -809,7 +809,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
 
                 if (wpfbitmapSource == null)
                 {
-                    Trace.WriteLine("fail to GetThumbailImage " + this._strFileFullPath);
+                    Trace.WriteLine("fail to GetThumbnailImage " + this._strFileFullPath);
                 }
                 hBitmap = 0;
 

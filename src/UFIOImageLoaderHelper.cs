@@ -110,7 +110,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                     _loadImageEvent.WaitOne();
                     try
                     {
-                        while (ProcessLoadImageStack(null))
+                        while (ProcessLoadImageQueue(null))
                         {
                             // Short pause between items keeps the low-priority thread from hogging
                             // the CPU during a long queue.
@@ -133,7 +133,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
             }
         }      
         
-        private static bool ProcessLoadImageStack (object o)   
+        private static bool ProcessLoadImageQueue (object o)   
         {
             UFIOImageItem imageItemToLoad = null;
             LOAD_TYPE nLoadType = LOAD_TYPE.Thumbnail;
