@@ -237,8 +237,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                     else
                     {
                         LoadImage(LOAD_TYPE.FullSize);
-                        BitmapSource fullSizeImg = _cacheFullSizeImage.Target;
-                        return fullSizeImg;
+                        return this._cacheFullSizeImage.Target;
                     }
                 }
             }
@@ -413,8 +412,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                             // The native library picks a suitable size. CreateResizedImage then
                             // rescales it exactly so the longer side equals nSize.
                             wpfbitmapSource = GetResizedImage(nSize);
-                            ImageSource src = CreateResizedImage(wpfbitmapSource, nSize);
-                            wpfbitmapSource = src as BitmapSource;
+                            wpfbitmapSource = CreateResizedImage(wpfbitmapSource, nSize) as BitmapSource;
                         }
                         catch (System.Exception ex)
                         {
@@ -1055,7 +1053,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                     }
                     else
                     {
-                        errorcode = this._ufioimg.SaveToFile(strFileName, (UFIO_FILE_FORMAT)imgFormat);
+                        errorcode = this._ufioimg.SaveToFile(strFileName, imgFormat);
 
                         if (errorcode <= 0 || errorcode > 1000)
                         {
@@ -1297,9 +1295,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                     // ownership.
                     hBitmap = bitmap.GetHbitmap();
                 }
-                BitmapSource wpfimage = Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
-
-                wpfbitmapSource = wpfimage;
+                wpfbitmapSource = Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
 
             }
             catch (Exception)

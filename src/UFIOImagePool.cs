@@ -28,11 +28,9 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                 {
                     // Must change the current value of decode pixel width
                     _nThumbnailDecodeSize = value;
-                    int count = _imageItems.Count;
-                    if (count > 0)
+                    if (_imageItems.Count > 0)
                     {
-                        Dictionary<string, UFIOImageItem>.ValueCollection col = _imageItems.Values;
-                        foreach (UFIOImageItem item in col)
+                        foreach (UFIOImageItem item in _imageItems.Values)
                         {
                             item.ThumbnailDecodeSize = value;
                         }
@@ -56,11 +54,9 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                 if (value != _bLoadByBitmapImage)
                 {
                     _bLoadByBitmapImage = value;
-                    int count = _imageItems.Count;
-                    if (count > 0)
+                    if (_imageItems.Count > 0)
                     {
-                        Dictionary<string, UFIOImageItem>.ValueCollection col = _imageItems.Values;
-                        foreach (UFIOImageItem item in col)
+                        foreach (UFIOImageItem item in _imageItems.Values)
                         {
                             item.LoadByBitmapImage = value;
                         }
@@ -107,8 +103,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
             }
             else
             {
-                UFIOImageItem item = _imagePool.InsertItem(strFullPath);
-                return item;
+                return _imagePool.InsertItem(strFullPath);
             }
             
         }
@@ -134,7 +129,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
             }
             else
             {
-                item = _imageItems[strFullPath] as UFIOImageItem;
+                item = _imageItems[strFullPath];
             }
             AddToWatchers(item);
             return item;
@@ -157,7 +152,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
             }
             if (_imageItems.ContainsKey(strFullPath))
             {
-                return _imageItems[strFullPath] as UFIOImageItem;
+                return _imageItems[strFullPath];
             }
             return null;
         }
@@ -168,11 +163,9 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
         /// </summary>
         public void ClearMemory()
         {
-            int count = _imageItems.Count;
-            if (count > 0)
+            if (_imageItems.Count > 0)
             {
-                Dictionary<string, UFIOImageItem>.ValueCollection col = _imageItems.Values;
-                foreach (UFIOImageItem item in col)
+                foreach (UFIOImageItem item in _imageItems.Values)
                 {
                     item.FullSizeImage = null;
                     item.ThumbnailImage = null;
@@ -183,8 +176,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
 
             foreach (KeyValuePair<string, DelayedFileSystemWatcher> pair in _watchers)
             {
-                DelayedFileSystemWatcher watcher = pair.Value;
-                watcher.ClearMemory();
+                pair.Value.ClearMemory();
             }
             _watchers.Clear();
         }
@@ -266,7 +258,7 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                 if (_imageItems.ContainsKey(strOldFullPath))
                 {
                     UFIOImageItem item = new UFIOImageItem(e.FullPath);
-                    RemoveFromWatchers(_imageItems[strOldFullPath] as UFIOImageItem);
+                    RemoveFromWatchers(_imageItems[strOldFullPath]);
                     AddToWatchers(item);
 
                     _imageItems.Remove(strOldFullPath);
