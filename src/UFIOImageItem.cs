@@ -177,7 +177,6 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
         {
             get
             {
-                // The load is told its kind directly, so a read of the other kind cannot change it.
                 if (_cacheThumbnailImage.IsAlive == true)
                 {
                     return _cacheThumbnailImage.Target;
@@ -1045,7 +1044,8 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
 
                     errorcode = this._ufioimg.SetImageHBitmap((uint)hgdiBitmap);
 
-                    // As in Save, a native failure sets the error code, and the method returns false.
+                    // As in Save, a native failure sets the error code, and the method returns
+                    // false.
                     if (errorcode <= 0 || errorcode > 1000)
                     {
                         this._ErrUtil.SetLastErrCode(errorcode);
@@ -1282,9 +1282,9 @@ namespace Cyrofen.GoldenGate.UFIOImageWrapper
                 bitmap = Bitmap.FromHbitmap((IntPtr)uihBitmap);
                 if (nSize > 0)
                 {
-                    // unscaledBitmap keeps the bitmap as it came, and only the scaled one goes to the
-                    // using block. If ResizeImage returns null, GetHbitmap throws and the catch
-                    // returns null.
+                    // unscaledBitmap keeps the bitmap as it came, and only the scaled one goes to
+                    // the using block. If ResizeImage returns null, GetHbitmap throws and the
+                    // catch returns null.
                     unscaledBitmap = bitmap;
                     bitmap = ResizeImage(unscaledBitmap, nSize);
                 }
